@@ -189,10 +189,14 @@ public static class Installer
             return;
         }
 
-        foreach (var link in new[] { DesktopLink, MenuLink })
-            if (File.Exists(link)) File.Delete(link);
-        // A missing key is ignored, so uninstalling after a test-root install does not fail.
-        Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, throwOnMissingSubKey: false);
+        // Under a test root only Root goes; the real shortcuts and uninstall entry stay, as in InstallSelf.
+        if (string.IsNullOrEmpty(TestRoot))
+        {
+            foreach (var link in new[] { DesktopLink, MenuLink })
+                if (File.Exists(link)) File.Delete(link);
+            // A missing key is ignored, so an entry removed by hand does not stop the uninstall.
+            Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, throwOnMissingSubKey: false);
+        }
 
         // Nie można usunąć exe, którym się jedzie - cmd czeka dwie sekundy,
         // aż proces zniknie, i dopiero wtedy usuwa Root.

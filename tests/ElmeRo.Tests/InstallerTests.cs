@@ -161,9 +161,10 @@ public class InstallerTests
     }
 
     [Fact]
-    public void Uninstall_after_confirmation_removes_root()
+    public void Uninstall_after_confirmation_removes_root_and_leaves_the_real_entry_under_a_test_root()
     {
         Directory.CreateDirectory(Installer.GameDir);
+        Registry.CurrentUser.CreateSubKey(UninstallKey)!.Dispose();
         var path = Environment.GetEnvironmentVariable("PATH");
         var stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs"));
         Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
@@ -180,5 +181,8 @@ public class InstallerTests
         finally { Environment.SetEnvironmentVariable("PATH", path); }
 
         Assert.True(WaitFor(() => !Directory.Exists(Installer.Root)));
+        // Only the test root goes; the entry of a real installation stays.
+        using (var key = Registry.CurrentUser.OpenSubKey(UninstallKey)) Assert.NotNull(key);
+        Registry.CurrentUser.DeleteSubKeyTree(UninstallKey);
     }
 }
