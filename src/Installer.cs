@@ -116,7 +116,7 @@ public static class Installer
             // Shell execute is needed for the elevation prompt; cancelling it raises
             // Win32Exception, so no marker is written.
             var psi = new ProcessStartInfo(runner, "/quiet /norestart") { UseShellExecute = true };
-            using var p = System.Diagnostics.Process.Start(psi);
+            using var p = Process.Start(psi);
             p?.WaitForExit();
             // Znacznik stawiany po probie, nie po sukcesie.
             File.WriteAllText(PrereqsDone, DateTime.UtcNow.ToString("o"));
@@ -137,7 +137,7 @@ public static class Installer
         // before the new one takes its name.
         File.Move(LauncherPath, oldPath);
         File.Move(newLauncher, LauncherPath);
-        System.Diagnostics.Process.Start(new ProcessStartInfo(LauncherPath) { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo(LauncherPath) { UseShellExecute = true });
     }
 
     /// Tylko zwykle IO i brak uprawnien; zostawiony plik sprzata nastepny start.
@@ -172,7 +172,7 @@ public static class Installer
 
     public static bool IsGameRunning() =>
         new[] { "Quavolor", "Quavolor-Win64-Shipping" }
-            .SelectMany(System.Diagnostics.Process.GetProcessesByName)
+            .SelectMany(Process.GetProcessesByName)
             .Any(IsGameExecutable);
 
     public static void Uninstall()
