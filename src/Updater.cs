@@ -189,7 +189,7 @@ public sealed partial class Updater
             foreach (var chunk in file.Chunks)
             {
                 var kept = Path.Combine(ChunkDir, chunk.Sha256);
-                // What is written down: let's trust for a moment — it is checked by CopyChunkAsync.
+                // A block already in the resumed staged file counts once CopyChunkAsync checks it in place.
                 bool done = resumed && await CopyChunkAsync(output, at, null, 0, chunk, buffer, cancel);
                 // Otherwise a copy from a block downloaded last time, from the same file at the same
                 // place or anywhere in an installation, doesn't have to download over the internet.
